@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace WSTClient
+{
+    public partial class App : Application
+    {
+    }
+}
