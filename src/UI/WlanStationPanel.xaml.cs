@@ -292,6 +292,25 @@ namespace WSTClient.UI
 
         private void btnSetTxPower_Click(object sender, RoutedEventArgs e)
         {
+            string ret_val = "";
+            string scpi;
+            string response;
+            int result;
+
+            if (txtStaTxPower.Text == "")
+                return;
+
+            scpi = "CONF:WLAN:TXP " + txtStaTxPower.Text;
+            result = mainWindow.SendSCPI(scpi, ref ret_val);
+            DisplayLog(scpi);
+
+            if (result <= 0)
+            {
+                DisplayLog(ret_val);
+                return;
+            }
+            response = mainWindow.RecvSCPI(ref ret_val, 10);
+            DisplayLog(response);
         }
 
 
