@@ -147,6 +147,7 @@ namespace WSTClient.UI
             // The blink timer ticks every 500 ms and drives the progress bar during a connection;
             // the progress range is 0 to blink_end.
             blink_timer.Interval = TimeSpan.FromMilliseconds(500);
+            blink_timer.Tick -= new EventHandler(timer_Tick);
             blink_timer.Tick += new EventHandler(timer_Tick);
             mainWindow.SetProgress(0, blink_end, false);
         }
@@ -183,10 +184,14 @@ namespace WSTClient.UI
 
             DisplayLog(scpi);
             // When the scan command cannot be sent the method returns early, and the buttons
-            // disabled above are not enabled again.
+            // disabled above are enabled again.
             if(result <= 0)
             {
                 DisplayLog(ret_val);
+                EnableButton(BtnScan, true);
+                EnableButton(BtnConnectToAP, true);
+                EnableButton(btnSetTxPower, true);
+                EnableButton(btnStaPingTest, true);
                 return;
             }
 
@@ -210,10 +215,10 @@ namespace WSTClient.UI
             for (int i = 0; i < lines.Length; i++)
             {
                 int index = 0;
-                // Only a "Cell" line starts a block; the two lines after it are read by offset as
-                // the frequency and SSID lines, and the outer loop still visits them but skips
+                // Only a "Cell" line with two lines after it starts a block; they are read by offset
+                // as the frequency and SSID lines, and the outer loop still visits them but skips
                 // them because they do not contain "Cell".
-                if (lines[i].IndexOf("Cell") > 0)
+                if (lines[i].IndexOf("Cell") > 0 && i + 2 < lines.Length)
                 {
                     //address
                     if ((index = lines[i].IndexOf("Address:")) >= 0)
@@ -363,6 +368,11 @@ namespace WSTClient.UI
             if (result <= 0)
             {
                 DisplayLog(ret_val);
+                EnableButton(BtnConnectToAP, true);
+                EnableButton(btnSetTxPower, true);
+                EnableButton(btnStaPingTest, true);
+                EnableButton(BtnScan, true);
+                blink_timer.Stop();
                 return;
             }
             resp = mainWindow.RecvSCPI(ref ret_val, 10);
