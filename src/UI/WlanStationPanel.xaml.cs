@@ -67,7 +67,7 @@ namespace WSTClient.UI
 
         }
 
-        private int FindApListItem(string id)
+        private int FindApListItem(string ssid)
         {
             int index = -1;
             this.Dispatcher.Invoke(DispatcherPriority.Normal, new Action(delegate ()
@@ -76,7 +76,7 @@ namespace WSTClient.UI
                 // match wins; it returns -1 when nothing matches.
                 foreach (APItem item in ApListView.Items)
                 {
-                    if (item.SSID == id)
+                    if (item.SSID == ssid)
                     {
                         index = item.Num;
                     }
@@ -506,7 +506,7 @@ namespace WSTClient.UI
         public void DisconnectFromAP()
         {
             string ret_val = "";
-            string respone;
+            string response;
             string scpi;
             scpi = "INIT:WLAN:DISC";
 
@@ -516,8 +516,8 @@ namespace WSTClient.UI
             {
                 DisplayLog(ret_val);
             }
-            respone = mainWindow.RecvSCPI(ref ret_val, 10);
-            DisplayLog(respone);
+            response = mainWindow.RecvSCPI(ref ret_val, 10);
+            DisplayLog(response);
 
             // The running module is reset to None even when the disconnect command could not be
             // sent.
@@ -530,7 +530,7 @@ namespace WSTClient.UI
 
         private void BtnStaPingTest_Click(object sender, RoutedEventArgs e)
         {
-            string resp = "";
+            string ret_val = "";
             string scpi;
             string ping_addr = txtStaPingAddr.Text;
             string count = txtStaPingCount.Text;
@@ -549,54 +549,54 @@ namespace WSTClient.UI
             // Count, timeout and TTL are sent as typed, in this order, before the ping itself; any
             // failed send ends the test without pinging.
             scpi = "CONF:WLAN:PCNT " + count;
-            result = mainWindow.SendSCPI(scpi, ref resp);
+            result = mainWindow.SendSCPI(scpi, ref ret_val);
             DisplayLog(scpi);
 
             if (result <= 0)
             {
-                DisplayLog(resp);
+                DisplayLog(ret_val);
                 return;
             }
-            response = mainWindow.RecvSCPI(ref resp, 10);
+            response = mainWindow.RecvSCPI(ref ret_val, 10);
             DisplayLog(response);
 
             scpi = "CONF:WLAN:PWAIT " + timeout;
-            result = mainWindow.SendSCPI(scpi, ref resp);
+            result = mainWindow.SendSCPI(scpi, ref ret_val);
             DisplayLog(scpi);
 
             if (result <= 0)
             {
-                DisplayLog(resp);
+                DisplayLog(ret_val);
                 return;
             }
-            response = mainWindow.RecvSCPI(ref resp, 10);
+            response = mainWindow.RecvSCPI(ref ret_val, 10);
             DisplayLog(response);
 
             scpi = "CONF:WLAN:PTTL " + ttl;
-            result = mainWindow.SendSCPI(scpi, ref resp);
+            result = mainWindow.SendSCPI(scpi, ref ret_val);
             DisplayLog(scpi);
 
             if (result <= 0)
             {
-                DisplayLog(resp);
+                DisplayLog(ret_val);
                 return;
             }
-            response = mainWindow.RecvSCPI(ref resp, 10);
+            response = mainWindow.RecvSCPI(ref ret_val, 10);
             DisplayLog(response);
 
             scpi = "INIT:WLAN:PING " + ping_addr;
-            result = mainWindow.SendSCPI(scpi, ref resp);
+            result = mainWindow.SendSCPI(scpi, ref ret_val);
             DisplayLog(scpi);
 
             if (result <= 0)
             {
-                DisplayLog(resp);
+                DisplayLog(ret_val);
                 return;
             }
-            response = mainWindow.RecvSCPI(ref resp, 10);
+            response = mainWindow.RecvSCPI(ref ret_val, 10);
 
-            char p = (char)26;
-            response = response.Replace(p, '\n');
+            char separator = (char)26;
+            response = response.Replace(separator, '\n');
 
             DisplayLog(response);
             int index = -1;
