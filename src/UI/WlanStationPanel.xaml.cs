@@ -285,7 +285,7 @@ namespace WSTClient.UI
             blink_count+=10;
             // The progress value runs from 0 to 990 in steps of 10 every 500 ms and then wraps,
             // giving a repeating sweep while a connection is in progress.
-            if (blink_count >= 1000)
+            if (blink_count >= blink_end)
                 blink_count = 0;
 
         }
@@ -464,12 +464,10 @@ namespace WSTClient.UI
                     // shows only the value after each key.
                     if ((index = line.IndexOf("signal:")) >= 0)
                     {
-                        string rssi = line.Substring(index + 7);
                         SetText(lblStaAPRssi, line.Substring(index + 7));
                     }
                     if ((index = line.IndexOf("tx bitrate:")) >= 0)
                     {
-                        string bitrate = line.Substring(index + 11);
                         SetText(lblStaAPBitRate, line.Substring(index + 11));
                     }
                 }
