@@ -1,8 +1,3 @@
-using System.Net.Sockets;
-using System.Windows;
-using System.Windows.Threading;
-using System.IO.Compression;
-
 namespace WSTClient
 {
     public class Config
